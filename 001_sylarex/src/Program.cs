@@ -50,7 +50,7 @@ namespace sylarex
                     String[] dirs = Directory.GetDirectories(baseAppLocalStore);
                     foreach (String dir in dirs)
                     {
-                        if (dir.Contains(timestamp) && dir.Contains("."))
+                        if (dir.Contains(timestamp) && Path.GetFileName(dir).Contains("."))
                         {
                             // we found our hashed install so we can stop looking
                             missingSharedFolder = false;
@@ -84,7 +84,7 @@ namespace sylarex
                 String targetDirBase = "";
                 foreach (String dir in dirsTest)
                 {
-                    if (dir.Contains(timestamp) && dir.Contains("."))
+                    if (dir.Contains(timestamp) && Path.GetFileName(dir).Contains("."))
                     {
                         targetDirBase = dir + Path.DirectorySeparatorChar + "Local Store" + Path.DirectorySeparatorChar + "#SharedObjects";
                         System.Console.WriteLine("targetDirBase=" + targetDirBase);

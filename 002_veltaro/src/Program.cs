@@ -15,6 +15,7 @@ namespace veltaro
         private static string proxy_domain = "";
         private static string proxy_user = "";
         private static string pp = "";
+        private static string update_url = Environment.GetEnvironmentVariable("VELTARO_UPDATE_URL") ?? "https://updates.example/UPDATE_TOKEN/ralrolin_air_store/";
 
         public static void Main(string[] args)
         {
@@ -89,7 +90,7 @@ namespace veltaro
             string server_version = "";
             try
             {
-                server_version = client.DownloadString("https://updates.example/UPDATE_TOKEN/ralrolin_air_store/version.txt");
+                server_version = client.DownloadString(update_url + "version.txt");
             }
             catch (Exception ex)
             {
@@ -101,7 +102,7 @@ namespace veltaro
             {
                 try
                 {
-                    client.DownloadFile("https://updates.example/UPDATE_TOKEN/ralrolin_air_store/ralrolin_air.zip", "ralrolin_air.zip");
+                    client.DownloadFile(update_url + "ralrolin_air.zip", "ralrolin_air.zip");
                 }
                 catch (Exception ex)
                 {
