@@ -11,6 +11,7 @@ namespace veltaro
     class Program
     {
         private static WebClient client;
+        private static Timer timer;
         private static string proxy_address = "";
         private static string proxy_domain = "";
         private static string proxy_user = "";
@@ -45,7 +46,7 @@ namespace veltaro
 
             client = new WebClient();
             // callback is to be invoked every 3600 seconds
-            Timer timer = new Timer(TimerCallback, null, 0, 3600000);
+            timer = new Timer(TimerCallback, null, 0, 3600000);
 
             while (true)
             {

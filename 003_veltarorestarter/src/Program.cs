@@ -18,6 +18,7 @@ namespace veltaro_restarter
                 Process.Start("veltaro.exe");
             }
             catch (Exception e){
+                Console.WriteLine(e.Message);
             }          
         }
     }
