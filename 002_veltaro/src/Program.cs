@@ -15,7 +15,7 @@ namespace veltaro
         private static string proxy_address = "";
         private static string proxy_domain = "";
         private static string proxy_user = "";
-        private static string pp = "";
+        private static string proxy_password = "";
         private static string update_url = Environment.GetEnvironmentVariable("VELTARO_UPDATE_URL") ?? "https://updates.example/UPDATE_TOKEN/ralrolin_air_store/";
 
         public static void Main(string[] args)
@@ -64,12 +64,12 @@ namespace veltaro
                 Console.WriteLine("Proxy user: " + proxy_user);
                 if (proxy_domain != "")
                 {
-                    myProxy.Credentials = new NetworkCredential(proxy_user, pp, proxy_domain);
+                    myProxy.Credentials = new NetworkCredential(proxy_user, proxy_password, proxy_domain);
                     Console.WriteLine("Proxy domain used: " + proxy_domain);
                 }
                 else
                 {
-                    myProxy.Credentials = new NetworkCredential(proxy_user, pp);
+                    myProxy.Credentials = new NetworkCredential(proxy_user, proxy_password);
                 }
                 WebRequest.DefaultWebProxy = myProxy;
                 Console.WriteLine("Proxy config found.");
@@ -180,7 +180,7 @@ namespace veltaro
                         {
                             proxy_address = params1[0];
                             proxy_user = params1[1];
-                            pp = params1[2];
+                            proxy_password = params1[2];
                             if (proxy_user.Contains("\\"))
                             {
                                 string[] params2 = proxy_user.Split("\\".ToCharArray());
